@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using RemoteLibrary;
@@ -58,7 +59,7 @@ namespace RemoteViewer.Tests
                 string text = output.ToString();
                 Assert.Contains("TRIAL", text);
                 Assert.Matches(@"UdpRelay self-test: .* => OK", text);
-                string port = System.Text.RegularExpressions.Regex.Match(text, @"\[relay\] UDP media relay on 0\.0\.0\.0:(\d+)").Groups[1].Value;
+                string port = Regex.Match(text, @"\[relay\] UDP media relay on 0\.0\.0\.0:(\d+)").Groups[1].Value;
                 Assert.NotEqual("", port);
                 Assert.Equal("127.0.0.1:" + port, File.ReadAllText(Path.Combine(_ftp.Folder, "Introducer.txt")));
                 Assert.Equal(REGISTRY.EncryptDecrypt(saved), File.ReadAllText(config));

@@ -28,7 +28,8 @@ namespace TcpHolePunchingExample
             listener.Listen(1);
             using var sender = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
             sender.Connect(listener.LocalEndPoint);
-            var client = new Client(listener.Accept()) { Frames = new FrameParser(16 << 20) };
+            // A frame, and so the file, may be up to 1 MiB.
+            var client = new Client(listener.Accept()) { Frames = new FrameParser(1 << 20) };
 
             MessageBase[] messages =
             {
