@@ -217,6 +217,10 @@ namespace RemoteViewer.Tests
             Assert.Equal(new byte[] { 0, 1, 2, 3, 4 }, Receive(b));
             b.SendTo(new byte[] { 0, 9, 8, 7 }, relay);
             Assert.Equal(new byte[] { 0, 9, 8, 7 }, Receive(a));
+            // The self-test shares the relay's tables and must leave this pair's mappings alone.
+            UdpRelay.SelfTest();
+            a.SendTo(new byte[] { 0, 5, 6, 7 }, relay);
+            Assert.Equal(new byte[] { 0, 5, 6, 7 }, Receive(b));
 
             using var stranger = Peer();
             stranger.SendTo(Allocate("not-authorized"), relay);

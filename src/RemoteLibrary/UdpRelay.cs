@@ -66,7 +66,7 @@ namespace RemoteLibrary
                 _ = Task.Run(ReapLoop);
                 Console.WriteLine("[relay] UDP media relay on 0.0.0.0:{0}", Port);
             }
-            catch (Exception ex) { Console.WriteLine("[relay] disabled — bind failed: " + ex.Message); }
+            catch (Exception ex) { _sock?.Dispose(); Console.WriteLine("[relay] disabled — bind failed: " + ex.Message); }
         }
 
         private static async Task Loop(Socket sock)
@@ -195,7 +195,8 @@ namespace RemoteLibrary
                 long now = Environment.TickCount64;
                 foreach (var kv in _byToken)
                 {
-                    if (now - kv.Value.LastSeenTicks < IdleReapMs) continue;
+                    // A full table's allocate may briefly leave a null placeholder; skip it.
+                    if (kv.Value == null || now - kv.Value.LastSeenTicks < IdleReapMs) continue;
                     // TryRemove decides ownership, so only one sweep cleans up a given pair's
                     // endpoint mappings.
                     if (_byToken.TryRemove(kv.Key, out var a))
@@ -297,9 +298,9 @@ namespace RemoteLibrary
                 try { c.ReceiveTimeout = 500; c.Receive(new byte[128]); dropOk = false; }
                 catch { dropOk = true; }
                 cts.Cancel();
-                // Clearing _tokenByEp also wipes mappings held by a running relay, so its peers
-                // must allocate again.
-                _byToken.TryRemove(tok, out _); _tokenByEp.Clear(); _valid.TryRemove(tok, out _);
+                // Only the self-test's own endpoint mappings are removed, so a running relay's
+                // peers keep theirs.
+                _byToken.TryRemove(tok, out _); _tokenByEp.TryRemove(a.LocalEndPoint.ToString(), out _); _tokenByEp.TryRemove(b.LocalEndPoint.ToString(), out _); _valid.TryRemove(tok, out _);
                 bool ok = aAck && bAck && fwdAB && fwdBA && refusedNoAck && dropOk;
                 return $"UdpRelay self-test: alloc[a={aAck} b={bAck}] forward[a->b={fwdAB} b->a={fwdBA}] " +
                        $"unknownTokenRefused={refusedNoAck} unregisteredDropped={dropOk} => {(ok ? "OK" : "FAIL")}";
