@@ -24,7 +24,7 @@ namespace RemoteLibrary
         private const int MaxAllocations = 512;
         private const int MaxTokenLen = 40;
         private const long IdleReapMs = 60_000;
-        private const int SioUdpConnReset = -1744830452;
+        private const int SioUdpConnReset = unchecked((int)0x9800000C);
         private sealed class Allocation
         {
             public IPEndPoint Ep0, Ep1;
@@ -161,9 +161,8 @@ namespace RemoteLibrary
 
         private static void Forward(Socket sock, byte[] buf, int n, IPEndPoint from)
         {
-            string token;
             // Traffic from an endpoint that never allocated, or whose pair was reaped, is dropped.
-            if (!_tokenByEp.TryGetValue(from.ToString(), out token) || !_byToken.TryGetValue(token, out var alloc))
+            if (!_tokenByEp.TryGetValue(from.ToString(), out var token) || !_byToken.TryGetValue(token, out var alloc))
             { Interlocked.Increment(ref PacketsDropped); return; }
             IPEndPoint other;
             lock (alloc)
@@ -203,8 +202,8 @@ namespace RemoteLibrary
                     {
                         // The token is revoked too, so a reaped session has to be authorized
                         // again.
-                        byte auth; _ = _valid.TryRemove(kv.Key, out auth);
-                        lock (a) { string ep; if (a.Ep0 != null) _ = _tokenByEp.TryRemove(a.Ep0.ToString(), out ep); if (a.Ep1 != null) _ = _tokenByEp.TryRemove(a.Ep1.ToString(), out ep); }
+                        _valid.TryRemove(kv.Key, out _);
+                        lock (a) { if (a.Ep0 != null) _tokenByEp.TryRemove(a.Ep0.ToString(), out _); if (a.Ep1 != null) _tokenByEp.TryRemove(a.Ep1.ToString(), out _); }
                     }
                 }
             }
