@@ -20,8 +20,8 @@ namespace TcpHolePunching.Messages
         {
             byte[] internalPeerAddress = InternalPeerEndPoint.Address.GetAddressBytes();
             byte[] externalPeerAddress = ExternalPeerEndPoint.Address.GetAddressBytes();
-            byte[] endBytes = Encoding.UTF8.GetBytes(this.sPCID);
-            this.nLength = 32 + internalPeerAddress.Length + externalPeerAddress.Length + endBytes.Length + bEnded.Length;
+            byte[] pcidBytes = Encoding.UTF8.GetBytes(this.sPCID);
+            this.nLength = 32 + internalPeerAddress.Length + externalPeerAddress.Length + pcidBytes.Length + bEnded.Length;
             writer.WriteInt32(nLength);
             base.WritePayload(writer);
             // Each endpoint is written as its address bytes and then its port as an Int32.
@@ -30,7 +30,7 @@ namespace TcpHolePunching.Messages
             writer.WriteInt32(InternalPeerEndPoint.Port);
             writer.WriteBytes(externalPeerAddress);
             writer.WriteInt32(ExternalPeerEndPoint.Port);
-            writer.WriteBytes(endBytes);
+            writer.WriteBytes(pcidBytes);
             writer.WriteBytes(bEnded);
         }
 
