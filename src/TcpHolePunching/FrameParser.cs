@@ -58,7 +58,7 @@ namespace TcpHolePunching
         /// On Ok, <paramref name="frame"/> holds the frame bytes. On Corrupt,
         /// <paramref name="error"/> describes the problem.
         /// </summary>
-        public FrameParser.Status TryRead(out byte[] frame, out string error)
+        public Status TryRead(out byte[] frame, out string error)
         {
             frame = null;
             error = null;
@@ -66,27 +66,27 @@ namespace TcpHolePunching
             // The length field needs four bytes, so nothing is decided until they arrive.
             if (_buf.Count < 4)
             {
-                return FrameParser.Status.NeedMore;
+                return Status.NeedMore;
             }
 
             // BitConverter uses the machine's byte order, so both peers must share it.
-            int L = BitConverter.ToInt32(this._buf.Read(4, true), 0);
+            int L = BitConverter.ToInt32(_buf.Read(4, true), 0);
             // Checked before waiting for the body: a huge L is fatal at once instead of stalling
             // for bytes that may never fit.
             if (L < MinFrame || L > _maxFrame)
             {
                 error = $"bad frame length {L} (buffered {_buf.Count}, max {_maxFrame})";
-                return FrameParser.Status.Corrupt;
+                return Status.Corrupt;
             }
 
             // L counts its own four bytes, e.g. L = 20 with 12 buffered returns NeedMore.
             if (_buf.Count < L)
             {
-                return FrameParser.Status.NeedMore;
+                return Status.NeedMore;
             }
 
             frame = _buf.Read(L, false);
-            return FrameParser.Status.Ok;
+            return Status.Ok;
         }
 
         /// <summary>Bytes currently buffered.</summary>
